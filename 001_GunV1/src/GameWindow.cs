@@ -1,12 +1,14 @@
 namespace GunV1;
 
-internal sealed class GameWindow : Form
+internal sealed partial class GameWindow : Form
 {
     /// <summary>
     /// A rival in the arena, either computer-controlled or a networked human.
     /// </summary>
     private sealed class Opponent
     {
+        public Opponent(int id, Color paint, double x, double z) { Id = id; Paint = paint; X = x; Z = z; Name = "BOT"; Health = 100; Change = 0.8 + Random.Shared.NextDouble() * 1.5; NextAttack = 1.6; Alive = true; }
+
         public int Id { get; }
 
         public Color Paint { get; }

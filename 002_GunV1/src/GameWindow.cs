@@ -4,23 +4,8 @@ using System.Net.Sockets;
 
 namespace GunV1;
 
-internal sealed class GameWindow : Form
+internal sealed partial class GameWindow : Form
 {
-    private enum GameMode { Menu, Playing, Won, Lost }
-    private sealed class Opponent
-    {
-        public Opponent(int id, Color paint, double x, double z) { Id = id; Paint = paint; X = x; Z = z; Name = "BOT"; Health = 100; Change = 0.8 + Random.Shared.NextDouble() * 1.5; NextAttack = 1.6; Alive = true; }
-        public int Id { get; } public Color Paint { get; } public double X { get; set; } public double Z { get; set; }
-        public string Name { get; set; } public double Health { get; set; } public bool IsHuman { get; set; }
-        public double Strafe { get; set; } public double Change { get; set; } public double NextAttack { get; set; } public bool Alive { get; set; }
-    }
-    private sealed class BuildWall
-    {
-        public BuildWall(double x, double z, double yaw) { X = x; Z = z; Yaw = yaw; }
-        public double X { get; }
-        public double Z { get; }
-        public double Yaw { get; }
-    }
     private static readonly Color[] OpponentPaint = [Color.FromArgb(214, 76, 55)];
     private readonly System.Windows.Forms.Timer frameTimer = new() { Interval = 16 };
     private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
