@@ -128,6 +128,23 @@ public class LanTests
         Assert.Equal("Lost", join.Mode());
     }
 
+    [Fact]
+    public void ADroppedLinkEndsTheRoundWithItsReason()
+    {
+        var (hostSession, joinSession) = Connect();
+        using GameWindow host = new();
+        host.Call("BeginNetworkGame", hostSession, true);
+        joinSession.Dispose();
+        for (int frame = 0; frame < 200 && host.Mode() == "Playing"; frame++)
+        {
+            host.Frames(1);
+            Thread.Sleep(5);
+        }
+        Assert.Equal("Lost", host.Mode());
+        Assert.Equal("LAN CONNECTION LOST", host.Get("toast"));
+        Assert.NotEqual("", host.Get("networkStatus"));
+    }
+
     [Theory]
     [InlineData("::1")]
     [InlineData("host.lan")]

@@ -219,7 +219,7 @@ internal sealed partial class GameWindow : Form
                 networkStatus = message.Error ?? "LAN connection closed."; CloseNetwork();
                 // CloseNetwork clears networkGame before Finish runs, so no "result" is sent over
                 // the closed link.
-                if (mode == GameMode.Playing) Finish(false, false); ShowToast("LAN CONNECTION LOST"); continue;
+                if (mode == GameMode.Playing) Finish(false, false); ShowToast("LAN CONNECTION LOST"); break;
             }
             if (message.Type == "result") { Finish(message.Won, false); continue; }
             // Each network hit does a fixed 35 damage (three hits kill from full health). The
