@@ -33,12 +33,11 @@ public class LanTests
         throw new TimeoutException("Nothing arrived.");
     }
 
-    private static void Play(GameWindow host, GameWindow join, Func<bool> until)
+    private static void Play(Func<bool> until, params GameWindow[] games)
     {
         for (int frame = 0; frame < 200 && !until(); frame++)
         {
-            host.Frames(1);
-            join.Frames(1);
+            foreach (GameWindow game in games) game.Frames(1);
             Thread.Sleep(5);
         }
         Assert.True(until());
@@ -75,12 +74,12 @@ public class LanTests
     }
 
     [Fact]
-    public void ALineThatIsNotJsonReadsAsNull()
+    public async Task ALineThatIsNotJsonReadsAsNull()
     {
         int port = FreePort();
         Task<NetworkSession> hosting = NetworkSession.HostAsync(port, CancellationToken.None);
         using TcpClient peer = new("127.0.0.1", port);
-        using NetworkSession host = hosting.GetAwaiter().GetResult();
+        using NetworkSession host = await hosting;
         byte[] line = Encoding.UTF8.GetBytes("not json\n{\"Type\":\"hit\"}\n");
         peer.GetStream().Write(line, 0, line.Length);
         Assert.Null(Next(host));
@@ -88,15 +87,15 @@ public class LanTests
     }
 
     [Fact]
-    public void HostingStopsOnCancelAndJoiningNeedsAListener()
+    public async Task HostingStopsOnCancelAndJoiningNeedsAListener()
     {
         int port = FreePort();
         using CancellationTokenSource cancellation = new();
         Task<NetworkSession> hosting = NetworkSession.HostAsync(port, cancellation.Token);
         cancellation.Cancel();
-        Assert.ThrowsAny<OperationCanceledException>(() => hosting.GetAwaiter().GetResult());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => hosting);
 
-        Exception refused = Assert.ThrowsAny<Exception>(() => NetworkSession.JoinAsync("127.0.0.1", port, CancellationToken.None).GetAwaiter().GetResult());
+        Exception refused = await Assert.ThrowsAnyAsync<Exception>(() => NetworkSession.JoinAsync("127.0.0.1", port, CancellationToken.None));
         Assert.True(refused is SocketException or IOException, refused.ToString());
     }
 
@@ -111,20 +110,20 @@ public class LanTests
 
         join.Set("playerX", 2.0);
         host.Set("playerX", -1.0);
-        Play(host, join, () => (double)joinerOnHost.Get("X")! == 2.0 && (double)hostOnJoiner.Get("X")! == -1.0);
+        Play(() => (double)joinerOnHost.Get("X")! == 2.0 && (double)hostOnJoiner.Get("X")! == -1.0, host, join);
 
         join.Set("playerX", 0.0);
         host.Set("playerX", 0.0);
-        Play(host, join, () => (double)joinerOnHost.Get("X")! == 0.0);
+        Play(() => (double)joinerOnHost.Get("X")! == 0.0, host, join);
         host.ShootAtChest(joinerOnHost);
-        Play(host, join, () => (double)join.Get("health")! == 65);
+        Play(() => (double)join.Get("health")! == 65, host, join);
 
         join.Press(Keys.Q);
-        Play(host, join, () => join.Items("walls").Count == 1);
+        Play(() => join.Items("walls").Count == 1, host, join);
         Assert.Equal(10.5, (double)Assert.Single(host.Items("walls")).Get("Z")!, 6);
 
         join.Set("health", 0.0);
-        Play(host, join, () => host.Mode() == "Won");
+        Play(() => host.Mode() == "Won", host, join);
         Assert.Equal("Lost", join.Mode());
     }
 
@@ -135,12 +134,7 @@ public class LanTests
         using GameWindow host = new();
         host.Call("BeginNetworkGame", hostSession, true);
         joinSession.Dispose();
-        for (int frame = 0; frame < 200 && host.Mode() == "Playing"; frame++)
-        {
-            host.Frames(1);
-            Thread.Sleep(5);
-        }
-        Assert.Equal("Lost", host.Mode());
+        Play(() => host.Mode() == "Lost", host);
         Assert.Equal("LAN CONNECTION LOST", host.Get("toast"));
         Assert.NotEqual("", host.Get("networkStatus"));
     }

@@ -78,7 +78,7 @@ internal sealed class NetworkSession : IDisposable
         {
             writer.WriteLine(JsonSerializer.Serialize(message));
         }
-        catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException)
         {
             Drop(ex.Message);
         }
