@@ -60,12 +60,12 @@ public class OfflineTests
         var (game, _) = StartStraightAhead();
         using (game)
         {
-            game.Call("TryBuildCover", 0.0, 0.0, 0.0);
-            game.Call("TryBuildCover", 1.0, 0.0, 0.0);
+            game.Call("TryBuildCover", 0.0, 0.0, 0.0, true);
+            game.Call("TryBuildCover", 1.0, 0.0, 0.0, true);
             Assert.Equal("FIND ROOM TO BUILD!", game.Get("toast"));
             Assert.Single(game.Items("walls"));
 
-            foreach (double x in new[] { -12.0, -6.0, 6.0, 12.0, 18.0 }) game.Call("TryBuildCover", x, 0.0, 0.0);
+            foreach (double x in new[] { -12.0, -6.0, 6.0, 12.0, 18.0 }) game.Call("TryBuildCover", x, 0.0, 0.0, true);
             Assert.Equal("NO MORE BUILD MATERIALS!", game.Get("toast"));
             Assert.Equal(5, game.Items("walls").Count);
         }
@@ -74,17 +74,25 @@ public class OfflineTests
     [Fact]
     public void TheZoneDrainsShrinksAndEndsTheRound()
     {
-        var (game, _) = StartStraightAhead();
+        var (game, bot) = StartStraightAhead();
         using (game)
         {
             game.Set("playerX", 30.0);
             game.Frames(1);
             Assert.True((double)game.Get("health")! < 100);
 
+            // A collapse spares a bot inside the new edge and catches one left outside it.
             game.Set("playerX", 0.0);
             game.Frames(601);
             Assert.Equal(24.0, game.Get("arena"));
+            Assert.True((bool)bot.Get("Alive")!);
+            Assert.Equal("Playing", game.Mode());
+
+            bot.Set("X", 30.0);
+            game.Set("collapseIn", 0.01);
+            game.Frames(1);
             Assert.Equal("OPPONENT CAUGHT IN THE STORM!", game.Get("toast"));
+            Assert.Equal("Won", game.Mode());
 
             game.Press(Keys.Enter);
             game.Set("playerX", 30.0);

@@ -109,10 +109,10 @@ internal sealed partial class GameWindow : Form
             // Applies a one-time 10 damage if the new edge already leaves the player outside, on
             // top of the damage over time.
             if (Math.Sqrt(playerX * playerX + playerZ * playerZ) > arena * 0.88) { health -= 10; hitFlash = 0.22; }
-            // Each collapse kills the first opponent still alive, whatever its position, including
-            // a network opponent on the host. Its Alive flag is then overwritten by that peer's
-            // next "state" message.
-            Opponent? caughtOpponent = opponents.FirstOrDefault(opponent => opponent.Alive);
+            // Each collapse kills the first opponent still alive that the new edge leaves outside,
+            // including a network opponent on the host. Its Alive flag is then overwritten by that
+            // peer's next "state" message.
+            Opponent? caughtOpponent = opponents.FirstOrDefault(opponent => opponent.Alive && Math.Sqrt(opponent.X * opponent.X + opponent.Z * opponent.Z) > arena * 0.88);
             if (caughtOpponent is not null) { caughtOpponent.Alive = false; ShowToast("OPPONENT CAUGHT IN THE STORM!"); }
         }
         foreach (var opponent in opponents)
@@ -180,6 +180,9 @@ internal sealed partial class GameWindow : Form
     }
     private void BeginNetworkGame(NetworkSession session, bool host)
     {
+        // Joining cancels a pending host wait, and a session already running is closed, so one
+        // match never replaces another with its socket left open.
+        hostingCancellation?.Cancel(); CloseNetwork();
         network = session; networkGame = true; isHost = host;
         // The host places the peer at (0, 16). The client places the host near the origin, which
         // matches where each side spawns itself in BeginRound.
@@ -227,8 +230,8 @@ internal sealed partial class GameWindow : Form
             if (message.Type == "hit") { health = Math.Max(0, health - 35); hitShake = 9; hitFlash = 0.12; ShowToast("YOU'RE TAKING FIRE!"); continue; }
             // Only the host builds walls. A client's request is placed at the host's last known
             // copy of that client's position, and the new wall reaches the client through the next
-            // state snapshot.
-            if (message.Type == "build" && isHost && networkOpponent is not null) { TryBuildCover(networkOpponent.X, networkOpponent.Z, message.Yaw); continue; }
+            // state snapshot; the host's own cooldown and toasts are left alone.
+            if (message.Type == "build" && isHost && networkOpponent is not null) { TryBuildCover(networkOpponent.X, networkOpponent.Z, message.Yaw, false); continue; }
             if (message.Type != "state" || networkOpponent is null) continue;
             if (isHost) { networkOpponent.X = message.X; networkOpponent.Z = message.Z; networkOpponent.Health = message.Health; networkOpponent.Alive = message.Alive; }
             else
@@ -472,16 +475,16 @@ internal sealed partial class GameWindow : Form
         if (networkGame && !isHost) { network?.Send(new() { Type = "build", Yaw = playerYaw + cameraYawOffset }); buildCooldown = 0.35; return; }
         TryBuildCover(playerX, playerZ, playerYaw + cameraYawOffset);
     }
-    private void TryBuildCover(double x, double z, double yaw)
+    private void TryBuildCover(double x, double z, double yaw, bool own = true)
     {
-        if (walls.Count >= 5) { ShowToast("NO MORE BUILD MATERIALS!"); return; }
+        if (walls.Count >= 5) { if (own) ShowToast("NO MORE BUILD MATERIALS!"); return; }
         // The wall is placed 5.5 units ahead along the look direction. It must sit at least 1 unit
         // inside the current zone and at least 5.5 from every other wall's centre.
         x += Math.Sin(yaw) * 5.5; z += Math.Cos(yaw) * 5.5;
-        if (Math.Sqrt(x * x + z * z) > arena - 1 || walls.Any(wall => Math.Sqrt(Math.Pow(wall.X - x, 2) + Math.Pow(wall.Z - z, 2)) < 5.5)) { ShowToast("FIND ROOM TO BUILD!"); return; }
+        if (Math.Sqrt(x * x + z * z) > arena - 1 || walls.Any(wall => Math.Sqrt(Math.Pow(wall.X - x, 2) + Math.Pow(wall.Z - z, 2)) < 5.5)) { if (own) ShowToast("FIND ROOM TO BUILD!"); return; }
         // The cap of 5 counts every wall in the match, so in a network game both players share one
         // pool.
-        walls.Add(new(x, z, yaw)); if (mode == GameMode.Playing) buildCooldown = 0.35; ShowToast("COVER BUILT! YOU'RE SAFE BEHIND IT.");
+        walls.Add(new(x, z, yaw)); if (own && mode == GameMode.Playing) buildCooldown = 0.35; if (own) ShowToast("COVER BUILT! YOU'RE SAFE BEHIND IT.");
     }
     private void DrawWeapon(Graphics g, float w, float h)
     {
