@@ -7,7 +7,7 @@ internal sealed partial class GameWindow : Form
     /// </summary>
     private sealed class Opponent
     {
-        public Opponent(int id, Color paint, double x, double z) { Id = id; Paint = paint; X = x; Z = z; Name = "BOT"; Health = 100; Change = 0.8 + Random.Shared.NextDouble() * 1.5; NextAttack = 1.6; Alive = true; }
+        public Opponent(int id, Color paint, double x, double z) { Id = id; Paint = paint; X = x; Z = z; Name = "BOT"; Health = 100; StrafeChangeIn = 0.8 + Random.Shared.NextDouble() * 1.5; NextAttack = 1.6; Alive = true; }
 
         public int Id { get; }
 
@@ -25,7 +25,7 @@ internal sealed partial class GameWindow : Form
 
         public double Strafe { get; set; }
 
-        public double Change { get; set; }
+        public double StrafeChangeIn { get; set; }
 
         public double NextAttack { get; set; }
 

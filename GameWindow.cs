@@ -120,10 +120,10 @@ internal sealed partial class GameWindow : Form
             // Human opponents move and shoot from their own peer, so only bots are driven here.
             if (!opponent.Alive || opponent.IsHuman) continue;
             double dx = playerX - opponent.X, dz = playerZ - opponent.Z, dist = Math.Sqrt(dx * dx + dz * dz);
-            opponent.Change -= dt;
+            opponent.StrafeChangeIn -= dt;
             // Strafe is drawn from -0.6 to 0.6 and held for 0.8 to 2.3 s before the next draw,
             // which gives the bot an irregular sideways weave.
-            if (opponent.Change <= 0) { opponent.Strafe = (random.NextDouble() - 0.5) * 1.2; opponent.Change = 0.8 + random.NextDouble() * 1.5; }
+            if (opponent.StrafeChangeIn <= 0) { opponent.Strafe = (random.NextDouble() - 0.5) * 1.2; opponent.StrafeChangeIn = 0.8 + random.NextDouble() * 1.5; }
             // The lower bound avoids dividing by zero when the bot stands exactly on the player;
             // past 42 units the bot stands still.
             if (dist > 0.000001 && dist < 42)
@@ -271,13 +271,13 @@ internal sealed partial class GameWindow : Form
         // A purely decorative backdrop drawn in screen space, which does not turn with the camera.
         float ringTop = horizon * 0.19f, ringBottom = horizon * 0.91f;
         using var ring = new SolidBrush(Color.FromArgb(54, 48, 77)); g.FillRectangle(ring, 0, ringTop, ClientSize.Width, ringBottom - ringTop);
-        Color[] charm = [Color.FromArgb(255, 91, 126), Color.FromArgb(255, 196, 67), Color.FromArgb(62, 226, 218), Color.FromArgb(176, 113, 255), Color.FromArgb(240, 239, 218)];
+        Color[] dotColors = [Color.FromArgb(255, 91, 126), Color.FromArgb(255, 196, 67), Color.FromArgb(62, 226, 218), Color.FromArgb(176, 113, 255), Color.FromArgb(240, 239, 218)];
         for (int row = 0; row < 5; row++)
         {
-            float phase = row * 0.72f, horizonY = ringTop + row * (ringBottom - ringTop) / 5;
+            float bandY = ringTop + row * (ringBottom - ringTop) / 5;
             // The dot pattern is derived from x and row only, with no randomness, so it does not
             // flicker between frames.
-            using (var band = new SolidBrush(row % 2 == 0 ? Color.FromArgb(72, 70, 91) : Color.FromArgb(91, 76, 110))) {g.FillRectangle(band, 0, horizonY, ClientSize.Width, Math.Max(3, horizon * 0.085f)); for (int x = 0; x < ClientSize.Width; x += Math.Max(18, ClientSize.Width / 48)) { int n = Math.Abs(x * 13 + row * 37) % 11; using var dot = new SolidBrush(charm[(n + row) % charm.Length]); g.FillRectangle(dot, x, horizonY + 2 + n % 8, Math.Max(2, ClientSize.Width / 140), Math.Max(2, horizon * 0.025f)); }}
+            using (var band = new SolidBrush(row % 2 == 0 ? Color.FromArgb(72, 70, 91) : Color.FromArgb(91, 76, 110))) {g.FillRectangle(band, 0, bandY, ClientSize.Width, Math.Max(3, horizon * 0.085f)); for (int x = 0; x < ClientSize.Width; x += Math.Max(18, ClientSize.Width / 48)) { int n = Math.Abs(x * 13 + row * 37) % 11; using var dot = new SolidBrush(dotColors[(n + row) % dotColors.Length]); g.FillRectangle(dot, x, bandY + 2 + n % 8, Math.Max(2, ClientSize.Width / 140), Math.Max(2, horizon * 0.025f)); }}
         }
         using var bezelShade = new SolidBrush(Color.FromArgb(43, 35, 67)); g.FillRectangle(bezelShade, 0, ringBottom, ClientSize.Width, horizon - ringBottom + 5);
         using var seam = new Pen(Color.FromArgb(69, 230, 219), 3); g.DrawLine(seam, 0, horizon - 2, ClientSize.Width, horizon - 2);
@@ -285,8 +285,8 @@ internal sealed partial class GameWindow : Form
         using var cardFill = new SolidBrush(Color.FromArgb(235, 34, 39, 68)); using var cardSeam = new Pen(Color.FromArgb(255, 62, 226, 218), 2);
         g.FillRectangle(cardFill, dataCard); g.DrawRectangle(cardSeam, dataCard.X, dataCard.Y, dataCard.Width, dataCard.Height);
         DrawText(g, "GUN V1  //  1V1 BUILD BATTLE", Math.Max(12, horizon * 0.075f), FontStyle.Bold, Brushes.White, new PointF(cardCenter, dataCard.Y + 3), true);
-        using var timer = new SolidBrush(Color.FromArgb(255, 196, 67));
-        DrawText(g, "FIGHT TO SURVIVE", Math.Max(8, horizon * 0.045f), FontStyle.Bold, timer, new PointF(cardCenter, dataCard.Y + horizon * 0.11f), true);
+        using var gold = new SolidBrush(Color.FromArgb(255, 196, 67));
+        DrawText(g, "FIGHT TO SURVIVE", Math.Max(8, horizon * 0.045f), FontStyle.Bold, gold, new PointF(cardCenter, dataCard.Y + horizon * 0.11f), true);
         using var stem = new SolidBrush(Color.FromArgb(62, 226, 218)); using var flower = new SolidBrush(Color.FromArgb(255, 250, 208));
         for (int n = 0; n < 6; n++) { float x = ClientSize.Width * (0.08f + n * 0.17f); g.FillRectangle(stem, x, horizon * 0.16f, 3, horizon * 0.22f); g.FillEllipse(flower, x - 3.5f, horizon * 0.16f - 3.5f, 10, 10); }
         DrawGround(g, horizon);
@@ -301,13 +301,13 @@ internal sealed partial class GameWindow : Form
             for (int segment = 0; segment < 32; segment++)
             {
                 double a1 = segment * Math.PI * 2 / 32, a2 = (segment + 1) * Math.PI * 2 / 32;
-                PointF? rd1 = ProjectPoint((float)(Math.Cos(a1) * r), (float)(Math.Sin(a1) * r), 0, horizon);
-                PointF? rd2 = ProjectPoint((float)(Math.Cos(a2) * r), (float)(Math.Sin(a2) * r), 0, horizon);
-                PointF? ro1 = ProjectPoint((float)(Math.Cos(a1) * (r + 3.5)), (float)(Math.Sin(a1) * (r + 3.5)), 0, horizon);
-                PointF? ro2 = ProjectPoint((float)(Math.Cos(a2) * (r + 3.5)), (float)(Math.Sin(a2) * (r + 3.5)), 0, horizon);
-                if (rd1 is null || rd2 is null || ro1 is null || ro2 is null) continue;
+                PointF? inner1 = ProjectPoint((float)(Math.Cos(a1) * r), (float)(Math.Sin(a1) * r), 0, horizon);
+                PointF? inner2 = ProjectPoint((float)(Math.Cos(a2) * r), (float)(Math.Sin(a2) * r), 0, horizon);
+                PointF? outer1 = ProjectPoint((float)(Math.Cos(a1) * (r + 3.5)), (float)(Math.Sin(a1) * (r + 3.5)), 0, horizon);
+                PointF? outer2 = ProjectPoint((float)(Math.Cos(a2) * (r + 3.5)), (float)(Math.Sin(a2) * (r + 3.5)), 0, horizon);
+                if (inner1 is null || inner2 is null || outer1 is null || outer2 is null) continue;
                 Color tile = (ring + segment) % 2 == 0 ? Color.FromArgb(48, 53, 79) : Color.FromArgb(55, 48, 77);
-                FillQuad(g, rd1.Value.X, rd1.Value.Y, rd2.Value.X, rd2.Value.Y, ro2.Value.X, ro2.Value.Y, ro1.Value.X, ro1.Value.Y, tile);
+                FillQuad(g, inner1.Value.X, inner1.Value.Y, inner2.Value.X, inner2.Value.Y, outer2.Value.X, outer2.Value.Y, outer1.Value.X, outer1.Value.Y, tile);
             }
         }
         for (int segment = 0; segment < 48; segment++)
@@ -375,8 +375,8 @@ internal sealed partial class GameWindow : Form
         g.DrawLine(outline, cx + torsoWidth * 0.3f, feetY - height * 0.08f, cx + torsoWidth * 0.48f, feetY);
         g.DrawLine(outline, cx - torsoWidth * 0.34f, torsoTop + torsoHeight * 0.12f, cx - torsoWidth * 0.55f, torsoTop + torsoHeight * 0.6f);
         g.DrawLine(outline, cx + torsoWidth * 0.34f, torsoTop + torsoHeight * 0.12f, cx + torsoWidth * 0.53f, torsoTop + torsoHeight * 0.48f);
-        using var rifleBlueprint = new Pen(Color.FromArgb(32, 38, 53), Math.Max(2, width * 0.11f));
-        g.DrawLine(rifleBlueprint, cx + torsoWidth * 0.47f, torsoTop + torsoHeight * 0.51f, cx + torsoWidth * 1.08f, torsoTop + torsoHeight * 0.43f);
+        using var rifle = new Pen(Color.FromArgb(32, 38, 53), Math.Max(2, width * 0.11f));
+        g.DrawLine(rifle, cx + torsoWidth * 0.47f, torsoTop + torsoHeight * 0.51f, cx + torsoWidth * 1.08f, torsoTop + torsoHeight * 0.43f);
         if (DistanceToPlayer(opponent) < 14) DrawText(g, opponent.Name, Math.Clamp(width * 0.55f, 8, 13), FontStyle.Bold, Brushes.White, new PointF(cx, headCenter - pixel * 1.8f), true);
     }
     private void DrawBuildWall(Graphics g, BuildWall wall, float horizon)
@@ -495,17 +495,17 @@ internal sealed partial class GameWindow : Form
         using SolidBrush stock = new(Color.FromArgb(62, 184, 173)), wood = new(Color.FromArgb(215, 171, 126)), dark = new(Color.FromArgb(35, 40, 54));
         using SolidBrush steel = new(Color.FromArgb(65, 77, 95)), gold = new(Color.FromArgb(255, 196, 67)), highlight = new(Color.FromArgb(24, 28, 37));
         using SolidBrush accent = new(Color.FromArgb(11, 13, 19));
-        using Pen blueprint = new(Color.FromArgb(18, 19, 28), 3);
+        using Pen outline = new(Color.FromArgb(18, 19, 28), 3);
         g.FillPolygon(stock, [new(-15, 34), new(35, 23), new(52, 50), new(7, 68), new(-24, 55)]);
         g.FillPolygon(wood, [new(4, 22), new(31, 9), new(48, 18), new(35, 37), new(10, 39)]);
         PointF[] gripPath = [new(-42, -7), new(10, -12), new(17, 3), new(10, 16), new(-38, 13)];
-        g.FillPolygon(dark, gripPath); g.DrawPolygon(blueprint, gripPath);
+        g.FillPolygon(dark, gripPath); g.DrawPolygon(outline, gripPath);
         g.FillRectangle(highlight, 38, -12, 91, 12); g.FillRectangle(steel, 44, -15, 62, 4);
         g.FillRectangle(accent, 119, -15, 15, 18);
         PointF[] barrelPath = [new(3, -13), new(25, -24), new(79, -19), new(99, -7), new(95, 16), new(75, 23), new(21, 17), new(6, 8)];
-        g.FillPolygon(dark, barrelPath); g.DrawPolygon(blueprint, barrelPath); g.FillPolygon(steel, [new(23, -22), new(68, -19), new(78, -13), new(24, -12)]); g.FillRectangle(gold, 38, 5, 28, 5);
+        g.FillPolygon(dark, barrelPath); g.DrawPolygon(outline, barrelPath); g.FillPolygon(steel, [new(23, -22), new(68, -19), new(78, -13), new(24, -12)]); g.FillRectangle(gold, 38, 5, 28, 5);
         g.FillPolygon(dark, [new(24, 14), new(48, 17), new(46, 48), new(34, 52), new(23, 28)]);
-        g.DrawLine(blueprint, 29, 21, 43, 42); g.FillRectangle(steel, 49, -32, 24, 9); g.FillRectangle(gold, 54, -36, 14, 4);
+        g.DrawLine(outline, 29, 21, 43, 42); g.FillRectangle(steel, 49, -32, 24, 9); g.FillRectangle(gold, 54, -36, 14, 4);
         if (muzzleFlash > 0) { using SolidBrush flash = new(Color.FromArgb((int)(220 * muzzleFlash), 255, 222, 90)); g.FillEllipse(flash, 126, -19, 34, 28); using SolidBrush inner = new(Color.FromArgb((int)(240 * muzzleFlash), 255, 250, 208)); g.FillEllipse(inner, 129, -13, 18, 16); }
         g.Restore(state);
         if (mode == GameMode.Playing)
@@ -563,8 +563,8 @@ internal sealed partial class GameWindow : Form
         // The buttons are laid out only while the overlay is drawn. Clicks test the rectangles
         // stored by the last paint, so a click before the first paint tests empty rectangles.
         int cw = Math.Min(470, ClientSize.Width - 40), ch = mode == GameMode.Menu ? 520 : 350; int x = (ClientSize.Width - cw) / 2, y = (ClientSize.Height - ch) / 2;
-        Rectangle card = new(x, y, cw, ch); using SolidBrush panel = new(Color.FromArgb(250, 25, 28, 23)); using var shadow = new Pen(Color.FromArgb(70, 255, 255, 255)); using var accent = new Pen(Color.FromArgb(62, 226, 218), 3);
-        g.FillRectangle(panel, card); g.DrawRectangle(shadow, card); g.DrawLine(accent, x, y + 1, x + cw, y + 1);
+        Rectangle card = new(x, y, cw, ch); using SolidBrush panel = new(Color.FromArgb(250, 25, 28, 23)); using var border = new Pen(Color.FromArgb(70, 255, 255, 255)); using var accent = new Pen(Color.FromArgb(62, 226, 218), 3);
+        g.FillRectangle(panel, card); g.DrawRectangle(border, card); g.DrawLine(accent, x, y + 1, x + cw, y + 1);
         using var gold = new SolidBrush(Color.FromArgb(255, 196, 67)); using var teal = new SolidBrush(Color.FromArgb(62, 226, 218)); using var buttonText = new SolidBrush(Color.FromArgb(23, 18, 15));
         DrawText(g, mode == GameMode.Menu ? "OFFLINE OR LOCAL NETWORK" : mode == GameMode.Won ? "ARENA CHAMPION" : "ELIMINATED", 10, FontStyle.Bold, gold, new PointF(x + 32, y + 30));
         string title = mode == GameMode.Menu ? "GUN" : mode == GameMode.Won ? "LAST" : "GAME"; string subtitle = mode == GameMode.Menu ? "V1" : mode == GameMode.Won ? "FIGHTER" : "OVER";
